@@ -98,11 +98,12 @@ namespace ConvertImagesToMovie
 			FileInfo fi = new FileInfo(sourceImageName); 			
 			// Throws when the name has no underscore; the outer catch then reports it. For
 			// "clock_02.jpg" the prefix is "clock", so every "clock*.jpg" in that folder is
-			// matched, in whatever order GetFiles returns.
+			// matched, sorted by name.
 			string fn = fi.Name.Substring(0, fi.Name.LastIndexOf("_")); 		
       
 			DirectoryInfo di = fi.Directory;			
 			FileInfo[] fis = di.GetFiles(fn + "*" + fi.Extension); 			
+			Array.Sort(fis, (a, b) => String.CompareOrdinal(a.Name, b.Name));
             
 			return fis;		
 		}  
