@@ -194,8 +194,7 @@ namespace ConvertImagesToMovie
 				try
 				{
 					// The timer is started before finished is cleared and before the encoder
-					// starts. If Start throws, the method returns false with the timer still
-					// running.
+					// starts. If Start throws, both are undone, so the app exits at once.
 					timer1.Start();
 					finished = false;
 					glbEncoder.Start();
@@ -204,6 +203,8 @@ namespace ConvertImagesToMovie
 				catch(Exception e)
 				{
 					Console.Error.WriteLine(e.Message);
+					timer1.Stop();
+					finished = true;
 					return false;
 				}
 				return true; 
