@@ -166,12 +166,10 @@ namespace ConvertImagesToMovie
 				SrcGrpColl =glbEncoder.SourceGroupCollection;
 				profile = getProfileByTrick(); 
                 
-				string sourceGroupName = "";
 				IWMEncSourceGroup2 SrcGrpSubTemp=null;
 				for(int i = 0; i < fis.Length; i++)
 				{
 					SrcGrpSubTemp = (IWMEncSourceGroup2)(SrcGrpColl.Add("ImageFileSource_" + i)); 
-					sourceGroupName = "ImageFileSource_" + i; 
 					SrcGrpSubTemp.Profile = profile; 
                     
 					IWMEncVideoSource2 vidSource; 
@@ -218,7 +216,7 @@ namespace ConvertImagesToMovie
 
 		public void EncodeFromConsole()
 		{				
-			bool success = sEncodeFile(picture_source1,movie_dest);            
+			sEncodeFile(picture_source1,movie_dest);            
 
 			// Blocks Form1_Load in a DoEvents loop so timer1 ticks still run; the loop ends only
 			// when stopEncoder sets finished. If sEncodeFile fails, finished stays true and the
