@@ -71,7 +71,7 @@ namespace ConvertImagesToMovie
 		#endregion
 
 		public static string profileName = System.Environment.CurrentDirectory + @"\imageencoder4.wme";
-		public static string picture_source1 = System.Environment.CurrentDirectory + @"\clock_02.jpg";
+		public static string picture_source = System.Environment.CurrentDirectory + @"\clock_02.jpg";
 		public static string movie_dest = System.Environment.CurrentDirectory + @"\dest.avi";
 		/// <summary>
 		/// The main entry point for the application.
@@ -81,7 +81,7 @@ namespace ConvertImagesToMovie
 		{
 			// An empty argument keeps the default path beside the working directory.
 			if(args.Length > 0 && !"".Equals(args[0]))
-				picture_source1 = args[0];
+				picture_source = args[0];
 			if(args.Length > 1 && !"".Equals(args[1]))
 				movie_dest = args[1];	
 			Application.Run(new Form1());
@@ -108,7 +108,7 @@ namespace ConvertImagesToMovie
 			return fis;		
 		}  
 
-		public IWMEncProfile getProfile1()
+		public IWMEncProfile getProfileFromFile()
 		{
 
 			WMEncProfile2 prof = new WMEncProfile2Class();
@@ -156,7 +156,7 @@ namespace ConvertImagesToMovie
 			return profileReturn;
 		}// getProfileByTrick
 		
-		private bool sEncodeFile(string sourceImageName, string destinationFileName)
+		private bool encodeFile(string sourceImageName, string destinationFileName)
 		{
 			try
 			{
@@ -216,10 +216,10 @@ namespace ConvertImagesToMovie
 
 		public void EncodeFromConsole()
 		{				
-			sEncodeFile(picture_source1,movie_dest);            
+			encodeFile(picture_source,movie_dest);            
 
 			// Blocks Form1_Load in a DoEvents loop so timer1 ticks still run; the loop ends only
-			// when stopEncoder sets finished. If sEncodeFile fails, finished stays true and the
+			// when stopEncoder sets finished. If encodeFile fails, finished stays true and the
 			// app exits at once.
 			while(!finished)
 				Application.DoEvents();
